@@ -1002,9 +1002,8 @@ namespace RealLoadPicDemo
                                   $"{devChannel}" + ".jpg";
                 string FileDir = devPath + "\\" + fileName;
 
-                // OpenOrCreate does not truncate, so if an existing file is longer than the new
-                // data its tail bytes remain.
-                FileStream fs = new FileStream(FileDir, FileMode.OpenOrCreate);
+                // Create truncates, so a picture that lands on an existing name replaces it whole.
+                FileStream fs = new FileStream(FileDir, FileMode.Create);
                 try
                 {
                     fs.Write(data, 0, data.Length);

@@ -1,0 +1,8 @@
+namespace RealLoadPicDemo
+{
+    public enum Status
+    {
+        UnKnow,
+        OnLine,
+    }
+}
