@@ -1,7 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace Helper
@@ -17,10 +16,9 @@ namespace Helper
         /// <summary>
         /// Writes the text with the name of the method that called this one.
         /// </summary>
-        public static void WriteWithMethod(string text)
+        public static void WriteWithMethod(string text, [CallerMemberName] string method = "")
         {
-            MethodBase method = new StackFrame(1).GetMethod();
-            Write($"{method.DeclaringType.Name}.{method.Name} {text}");
+            Write($"{method} {text}");
         }
 
         public static void WriteException(Exception ex)
