@@ -1083,11 +1083,11 @@ namespace RealLoadPicDemo
             {
                 // The event thread is aborted first so no queued event is handled against devices
                 // being logged out. Messages still in the queue stay there.
-                processEventThread.Abort();
+                processEventThread?.Abort();
 
                 // Cancellation is only requested while the login task runs; it then waits until
                 // the task flags a cancel or completes, polling every 100 ms.
-                if (m_SubEventTask.Status == TaskStatus.Running)
+                if (m_SubEventTask?.Status == TaskStatus.Running)
                 {
                     m_CancellationTokenSource.Cancel();
 
