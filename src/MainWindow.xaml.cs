@@ -873,92 +873,52 @@ namespace RealLoadPicDemo
             {
                 case EM_EVENT_IVS_TYPE.TRAFFIC_RUNREDLIGHT:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFIC_RUNREDLIGHT_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFIC_RUNREDLIGHT_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFIC_RUNREDLIGHT_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFIC_RUNREDLIGHT_INFO));
                         break;
                     }
                 case EM_EVENT_IVS_TYPE.TRAFFICJUNCTION:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFICJUNCTION_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFICJUNCTION_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFICJUNCTION_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFICJUNCTION_INFO));
                         break;
                     }
                 case EM_EVENT_IVS_TYPE.TRAFFICGATE:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFICGATE_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFICGATE_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFICGATE_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFICGATE_INFO));
                         break;
                     }
                 case EM_EVENT_IVS_TYPE.TRAFFIC_TURNLEFT:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFIC_TURNLEFT_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFIC_TURNLEFT_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFIC_TURNLEFT_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFIC_TURNLEFT_INFO));
                         break;
                     }
                 case EM_EVENT_IVS_TYPE.TRAFFIC_TURNRIGHT:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFIC_TURNRIGHT_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFIC_TURNRIGHT_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFIC_TURNRIGHT_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFIC_TURNRIGHT_INFO));
                         break;
                     }
                 case EM_EVENT_IVS_TYPE.TRAFFIC_OVERSPEED:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFIC_OVERSPEED_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFIC_OVERSPEED_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFIC_OVERSPEED_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFIC_OVERSPEED_INFO));
                         break;
                     }
                 case EM_EVENT_IVS_TYPE.TRAFFIC_UNDERSPEED:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFIC_UNDERSPEED_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFIC_UNDERSPEED_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFIC_UNDERSPEED_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFIC_UNDERSPEED_INFO));
                         break;
                     }
                 case EM_EVENT_IVS_TYPE.TRAFFIC_MANUALSNAP:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFIC_MANUALSNAP_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFIC_MANUALSNAP_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFIC_MANUALSNAP_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFIC_MANUALSNAP_INFO));
                         break;
                     }
                 case EM_EVENT_IVS_TYPE.TRAFFIC_PARKINGSPACEPARKING:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFIC_PARKINGSPACEPARKING_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFIC_PARKINGSPACEPARKING_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFIC_PARKINGSPACEPARKING_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFIC_PARKINGSPACEPARKING_INFO));
                         break;
                     }
                 case EM_EVENT_IVS_TYPE.TRAFFIC_PARKINGSPACENOPARKING:
                     {
-                        var objInfo = new NET_DEV_EVENT_TRAFFIC_PARKINGSPACENOPARKING_INFO();
-                        objInfo =
-                            (NET_DEV_EVENT_TRAFFIC_PARKINGSPACENOPARKING_INFO)Marshal.PtrToStructure(source,
-                                typeof(NET_DEV_EVENT_TRAFFIC_PARKINGSPACENOPARKING_INFO));
-                        objAlarmInfo = objInfo;
+                        objAlarmInfo = Marshal.PtrToStructure(source, typeof(NET_DEV_EVENT_TRAFFIC_PARKINGSPACENOPARKING_INFO));
                         break;
                     }
             }
