@@ -347,10 +347,9 @@ namespace RealLoadPicDemo
                         // leaves the waiting list before it appears as connected.
                         Dispatcher.BeginInvoke(new Action<Device>(UpdateWaitUI), dev);
                         Dispatcher.BeginInvoke(new Action<Device>(UpdateConnectedUI), dev);
-                        Device oldDev = new Device();
                         // Snapshot taken before channels are subscribed; TryUpdate below compares
                         // the stored entry against this copy.
-                        oldDev = Device.Copy(dev);
+                        Device oldDev = Device.Copy(dev);
                         // The device must be registered before SubDeviceEvent, because events can
                         // arrive as soon as the first channel is subscribed and ProcessEvent
                         // resolves the device through this dictionary.
@@ -1309,8 +1308,7 @@ namespace RealLoadPicDemo
                         dev.ChannelDic = new ConcurrentDictionary<IntPtr, int>();
                         Dispatcher.BeginInvoke(new Action<Device>(UpdateWaitUI), dev);
                         Dispatcher.BeginInvoke(new Action<Device>(UpdateConnectedUI), dev);
-                        Device oldDev = new Device();
-                        oldDev = Device.Copy(dev);
+                        Device oldDev = Device.Copy(dev);
                         bool IsSuccess = m_DeviceDic.TryAdd(loginId, dev);
                         if (!IsSuccess)
                         {
