@@ -449,7 +449,7 @@ namespace RealLoadPicDemo
             if (PerformanceList.Count > 2000)
             {
                 string path = AppDomain.CurrentDomain.BaseDirectory;
-                path += $"SavePerformance";
+                path += "SavePerformance";
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
@@ -830,7 +830,7 @@ namespace RealLoadPicDemo
             if (EventMessageInfoList.Count > 2000)
             {
                 string path = AppDomain.CurrentDomain.BaseDirectory;
-                path += $"SaveEventInfo";
+                path += "SaveEventInfo";
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
